@@ -53,7 +53,7 @@ namespace NationalInstruments.Skyline.AuthConfig
         {
             // 42 bytes in should be 56 characters out
             return randomString
-                                .Substring(0, 42)
+                                .Substring(0, 56)
                                 .TrimEnd('=')
                                 .Replace('+', '-')
                                 .Replace('/', '_');
