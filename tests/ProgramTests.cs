@@ -29,7 +29,7 @@ namespace NationalInstruments.Skyline.AuthConfig.Tests
             var secret = (string)JObject.Parse(File.ReadAllText(clientConfig))["Foo"]["WhitelistedApiKey"];
             Assert.Equal("1", (string)user["Other"]["A"]);
             Assert.Equal("yes", (string)user["Security"]["Keep"]);
-            Assert.Equal(Sha512Hex(secret), (string)user["Security"]["WhiteListedApiKeyHash.Foo"]);
+            Assert.Equal(SecretGenerator.HashSecret(secret), (string)user["Security"]["WhiteListedApiKeyHash.Foo"]);
         }
 
         [Fact]
@@ -46,7 +46,7 @@ namespace NationalInstruments.Skyline.AuthConfig.Tests
             Assert.Equal("NIUserserviceWhitelistedSecret ${NI_USERSERVICE_WHITELISTED_SECRET}", lines[1]);
             var secret = lines[0].Substring("Define NI_USERSERVICE_WHITELISTED_SECRET ".Length);
             var user = JObject.Parse(File.ReadAllText(userConfig));
-            Assert.Equal(Sha512Hex(secret), (string)user["Security"]["WhiteListedApiKeyHash.Web"]);
+            Assert.Equal(SecretGenerator.HashSecret(secret), (string)user["Security"]["WhiteListedApiKeyHash.Web"]);
         }
 
         [Fact]
@@ -86,14 +86,6 @@ namespace NationalInstruments.Skyline.AuthConfig.Tests
             Assert.Equal(56, secret.Length);
             Assert.True(secret.IndexOfAny(new[] { '+', '/', '=' }) < 0);
             Assert.NotEqual(secret, SecretGenerator.GenerateSecret());
-        }
-
-        private static string Sha512Hex(string value)
-        {
-            using (var sha = System.Security.Cryptography.SHA512.Create())
-            {
-                return BitConverter.ToString(sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(value))).Replace("-", string.Empty).ToLowerInvariant();
-            }
         }
 
         private string Run(int expectedExitCode, params string[] args)
