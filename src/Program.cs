@@ -220,9 +220,9 @@ namespace NationalInstruments.Skyline.AuthConfig
                 hasRequiredArgs = true;
             }
 
-            // Either path satisfies this check, but the key-saving branch still uses
-            // clientConfigPath.
-            if (string.IsNullOrWhiteSpace(clientConfigPath) && string.IsNullOrWhiteSpace(configValue))
+            // A config value only satisfies this check for insecure-access; the key-saving
+            // branch writes the key to clientConfigPath.
+            if (string.IsNullOrWhiteSpace(clientConfigPath) && (string.IsNullOrWhiteSpace(configValue) || configType != InsecureAccessConfigType))
             {
                 Console.WriteLine("Please provide either --client-config <path> OR --config-value <value>");
                 hasRequiredArgs = true;

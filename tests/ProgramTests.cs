@@ -73,6 +73,10 @@ namespace NationalInstruments.Skyline.AuthConfig.Tests
             output = Run(1, "--user-service-config=" + Path.Combine(dir, "user.json"), "--client-config=" + Path.Combine(dir, "client.json"), "--config-type=nginx", "--service-name=Foo");
             Assert.Contains("Please provide correct --config-type <value>.", output);
             Assert.Empty(Directory.GetFiles(dir));
+
+            output = Run(1, "--user-service-config=" + Path.Combine(dir, "user.json"), "--config-value=true", "--service-name=Foo");
+            Assert.Contains("Please provide either --client-config <path> OR --config-value <value>", output);
+            Assert.Empty(Directory.GetFiles(dir));
         }
 
         [Fact]
