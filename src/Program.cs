@@ -213,11 +213,11 @@ namespace NationalInstruments.Skyline.AuthConfig
                 }
             }
 
-            var hasRequiredArgs = false;
+            var hasArgumentErrors = false;
             if (string.IsNullOrWhiteSpace(userServiceConfigPath))
             {
                 Console.WriteLine("Please provide --user-service-config <path>");
-                hasRequiredArgs = true;
+                hasArgumentErrors = true;
             }
 
             // A config value only satisfies this check for insecure-access; the key-saving
@@ -225,25 +225,25 @@ namespace NationalInstruments.Skyline.AuthConfig
             if (string.IsNullOrWhiteSpace(clientConfigPath) && (string.IsNullOrWhiteSpace(configValue) || configType != InsecureAccessConfigType))
             {
                 Console.WriteLine("Please provide either --client-config <path> OR --config-value <value>");
-                hasRequiredArgs = true;
+                hasArgumentErrors = true;
             }
 
             if (configType != "apache" && configType != "service-descriptor" && configType != InsecureAccessConfigType)
             {
                 Console.WriteLine("Please provide correct --config-type <value>. Allowed values are \"apache\" or \"" + InsecureAccessConfigType + "\" or \"service-descriptor\" (default)");
-                hasRequiredArgs = true;
+                hasArgumentErrors = true;
             }
 
             // A service name is required even for insecure-access, where it is never used.
             if (string.IsNullOrWhiteSpace(serviceName))
             {
                 Console.WriteLine("Please provide --service-name <value>");
-                hasRequiredArgs = true;
+                hasArgumentErrors = true;
             }
 
             // Every problem is reported before exiting, so a single run lists all missing
             // arguments.
-            if (hasRequiredArgs)
+            if (hasArgumentErrors)
             {
                 Environment.Exit(1);
             }
